@@ -429,7 +429,7 @@ namespace Lorrato.RepoSaveOrganizer
             rect.sizeDelta = new Vector2(280f, 32f);
             emptyHintLabel = NativeUiFactory.CreateLabel(rect, "HintText", uiFont, "", 10.5f, new Color(0.65f, 0.72f, 0.82f, 0.85f), TextAlignmentOptions.Center, true);
             // Hidden at build time. The rebuild shows it only when no save is visible.
-            go.SetActive(false);
+            emptyHintLabel.gameObject.SetActive(false);
         }
 
         private void Update()

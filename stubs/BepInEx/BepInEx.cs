@@ -1,0 +1,59 @@
+// Stand-in for BepInEx: the plug-in attribute, the plug-in base class and the config folder path.
+using System;
+using System.IO;
+using System.Reflection;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+
+namespace BepInEx
+{
+    /// <summary>Marks a plug-in class with its GUID, display name and version.</summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = false, Inherited = false)]
+    public sealed class BepInPlugin : Attribute
+    {
+        public BepInPlugin(string GUID, string Name, string Version)
+        {
+            this.GUID = GUID;
+            this.Name = Name;
+            this.Version = Version;
+        }
+
+        public string GUID { get; }
+        public string Name { get; }
+        public string Version { get; }
+    }
+
+    /// <summary>
+    /// Base of every plug-in. The constructor reads the [BepInPlugin] attribute of the concrete
+    /// class and opens its config file (&lt;Paths.ConfigPath&gt;/&lt;GUID&gt;.cfg) and log source.
+    /// </summary>
+    public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
+    {
+        protected BaseUnityPlugin()
+        {
+            var meta = GetType().GetCustomAttribute<BepInPlugin>(inherit: false)
+                ?? throw new InvalidOperationException($"Plug-in class {GetType().FullName} has no [BepInPlugin] attribute.");
+            if (string.IsNullOrWhiteSpace(meta.GUID))
+                throw new InvalidOperationException($"Plug-in class {GetType().FullName} has an empty GUID.");
+
+            Logger = new ManualLogSource(meta.Name ?? meta.GUID);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), saveOnInit: false);
+        }
+
+        protected ConfigFile Config { get; }
+        protected ManualLogSource Logger { get; }
+    }
+
+    /// <summary>Folder locations. The host sets ConfigPath to &lt;game dir&gt;/BepInEx/config.</summary>
+    public static class Paths
+    {
+        private static string _configPath;
+
+        /// <summary>Defaults to BepInEx/config under the current directory until the host sets it.</summary>
+        public static string ConfigPath
+        {
+            get => _configPath ?? Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
+            set => _configPath = value;
+        }
+    }
+}
