@@ -24,7 +24,7 @@ namespace Lorrato.RepoSaveOrganizer.Core
         public SaveManagerCatalog(string filePath)
         {
             this.filePath = filePath;
-            Data = Normalize(Load(filePath));
+            Data = Load(filePath) ?? new SaveManagerCatalogData();
         }
 
         public SaveManagerCatalogData Data { get; private set; }
@@ -470,6 +470,7 @@ namespace Lorrato.RepoSaveOrganizer.Core
             {
                 if (!string.IsNullOrEmpty(path) && File.Exists(path))
                 {
+                    // The new data's case-insensitive collections are filled, not replaced.
                     return JsonConvert.DeserializeObject<SaveManagerCatalogData>(File.ReadAllText(path));
                 }
             }
@@ -478,91 +479,6 @@ namespace Lorrato.RepoSaveOrganizer.Core
                 // An unreadable or malformed file gives an empty catalog.
             }
             return null;
-        }
-
-        // Rebuilds the loaded data with case-insensitive collections and drops entries that
-        // would break the rules: blank or duplicate ids and folders, colours that are not bare
-        // hex digits, a filter on an unknown category.
-        private static SaveManagerCatalogData Normalize(SaveManagerCatalogData loaded)
-        {
-            var data = new SaveManagerCatalogData();
-            if (loaded == null)
-            {
-                return data;
-            }
-
-            if (Enum.IsDefined(typeof(SaveSortMode), loaded.SortMode))
-            {
-                data.SortMode = loaded.SortMode;
-            }
-
-            var ids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (SaveCategory category in loaded.Categories ?? new List<SaveCategory>())
-            {
-                if (category == null || string.IsNullOrWhiteSpace(category.Id) || !ids.Add(category.Id))
-                {
-                    continue;
-                }
-                string color = (category.ColorHex ?? "").Trim().TrimStart('#');
-                if (!IsBareHexColor(color))
-                {
-                    color = Palette[data.Categories.Count % Palette.Length];
-                }
-                data.Categories.Add(new SaveCategory { Id = category.Id, Name = category.Name ?? "", ColorHex = color });
-            }
-
-            foreach (KeyValuePair<string, string> kv in loaded.SaveCategoryIds ?? new Dictionary<string, string>())
-            {
-                if (!string.IsNullOrWhiteSpace(kv.Key) && !string.IsNullOrEmpty(kv.Value))
-                {
-                    data.SaveCategoryIds[kv.Key] = kv.Value;
-                }
-            }
-            foreach (string folderName in loaded.PinnedSaves ?? new HashSet<string>())
-            {
-                if (!string.IsNullOrWhiteSpace(folderName))
-                {
-                    data.PinnedSaves.Add(folderName);
-                }
-            }
-            var ordered = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (string folderName in loaded.CustomOrder ?? new List<string>())
-            {
-                if (!string.IsNullOrWhiteSpace(folderName) && ordered.Add(folderName))
-                {
-                    data.CustomOrder.Add(folderName);
-                }
-            }
-
-            if (loaded.ActiveFilterKind == CategoryFilterKind.Category)
-            {
-                if (!string.IsNullOrEmpty(loaded.ActiveCategoryId) && ids.Contains(loaded.ActiveCategoryId))
-                {
-                    data.ActiveFilterKind = CategoryFilterKind.Category;
-                    data.ActiveCategoryId = data.Categories.First(c => string.Equals(c.Id, loaded.ActiveCategoryId, StringComparison.OrdinalIgnoreCase)).Id;
-                }
-            }
-            else if (Enum.IsDefined(typeof(CategoryFilterKind), loaded.ActiveFilterKind))
-            {
-                data.ActiveFilterKind = loaded.ActiveFilterKind;
-            }
-            return data;
-        }
-
-        private static bool IsBareHexColor(string value)
-        {
-            if (value.Length != 6 && value.Length != 8)
-            {
-                return false;
-            }
-            foreach (char ch in value)
-            {
-                if (!Uri.IsHexDigit(ch))
-                {
-                    return false;
-                }
-            }
-            return true;
         }
 
         // Writes the whole catalog. A failed write keeps the in-memory state; the next change
