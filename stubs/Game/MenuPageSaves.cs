@@ -147,11 +147,14 @@ public class MenuPageSaves : MonoBehaviour
             ES3.Load("timePlayed", file, 0f, settings), run.GetValueOrDefault("currency"), run.GetValueOrDefault("totalHaul"));
     }
 
-    /// <summary>The info panel shows the selected save; its delete and restore act on it.</summary>
+    /// <summary>The selected save's row is read again and the info panel shows it; delete and restore act on it.</summary>
     public void SaveFileSelected(string saveFileName, List<string> backups)
     {
         currentSaveFileName = saveFileName;
         currentSaveFileBackups = backups ?? new List<string>();
+        var row = saveFiles.FirstOrDefault(r => r != null && r.SaveFileName == saveFileName);
+        if (row != null)
+            UpdateSaveDetails(row, saveFileName);
         string file = Path.Combine(SavesRoot, saveFileName, saveFileName + ".es3");
         if (!File.Exists(file))
         {
