@@ -31,12 +31,8 @@ namespace BepInEx
     {
         protected BaseUnityPlugin()
         {
-            var meta = GetType().GetCustomAttribute<BepInPlugin>(inherit: false)
-                ?? throw new InvalidOperationException($"Plug-in class {GetType().FullName} has no [BepInPlugin] attribute.");
-            if (string.IsNullOrWhiteSpace(meta.GUID))
-                throw new InvalidOperationException($"Plug-in class {GetType().FullName} has an empty GUID.");
-
-            Logger = new ManualLogSource(meta.Name ?? meta.GUID);
+            var meta = GetType().GetCustomAttribute<BepInPlugin>(inherit: false);
+            Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), saveOnInit: false);
         }
 
@@ -44,16 +40,9 @@ namespace BepInEx
         protected ManualLogSource Logger { get; }
     }
 
-    /// <summary>Folder locations. The host sets ConfigPath to &lt;game dir&gt;/BepInEx/config.</summary>
+    /// <summary>Folder locations: the host sets ConfigPath to &lt;game dir&gt;/BepInEx/config.</summary>
     public static class Paths
     {
-        private static string _configPath;
-
-        /// <summary>Defaults to BepInEx/config under the current directory until the host sets it.</summary>
-        public static string ConfigPath
-        {
-            get => _configPath ?? Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
-            set => _configPath = value;
-        }
+        public static string ConfigPath { get; set; }
     }
 }
