@@ -12,7 +12,7 @@ public class StatsManager : MonoBehaviour
 {
     public static StatsManager instance;
 
-    private string totallyNormalString = "Why would you want to cheat?... :o It's no fun. :') :'D";
+    private string totallyNormalString = "stand-in save password";
     private string saveFileCurrent = "";
     private Dictionary<string, Dictionary<string, int>> dictionaryOfDictionaries = new Dictionary<string, Dictionary<string, int>>();
     private List<string> doNotSaveTheseDictionaries = new List<string> { "itemsPurchased" };
