@@ -45,26 +45,49 @@ public class JobTests
     }
 
     [Fact]
-    public void CategoryIsCreatedRenamedRecolouredAndDeleted()
+    public void CategoryIsCreated()
+    {
+        WithSaves(1);
+        Do("click AddCat", "type  Work ");
+        string screen = Show();
+        Assert.Equal("UserCat_0: Work (0)", Line(screen, "UserCat_0"));
+        Assert.Equal("DelCat: DEL CAT", Line(screen, "DelCat"));
+    }
+
+    [Fact]
+    public void CategoryIsRenamed()
+    {
+        WithSaves(1);
+        Do("click AddCat", "type Work", "click RenCat");
+        Assert.Contains("Input: Work", Show());
+        Do("type Job");
+        Assert.Equal("UserCat_0: Job (0)", Line(Show(), "UserCat_0"));
+    }
+
+    [Fact]
+    public void CategoryIsRecoloured()
     {
         var s = WithSaves(1);
-        Do("click AddCat", "type  Work ");
-        Assert.Equal("UserCat_0: Work (0)", Line(Show(), "UserCat_0"));
-        Do("click RenCat", "type Job");
-        Assert.Equal("UserCat_0: Job (0)", Line(Show(), "UserCat_0"));
-
+        Do("click AddCat", "type Work", "click TabAll", $"rclick {s[0]}", "click PickCat_0", "click UserCat_0");
         var category = Plugin.GetSharedCatalog().GetCategories()[0];
         string colour = category.ColorHex;
         Do("click ColCat");
         Assert.NotEqual(colour, category.ColorHex);
+        Assert.Equal("Header: [Work] R.E.P.O.", Line(Show(), "Header"));
+    }
 
-        Do("click TabAll", $"rclick {s[0]}", "click PickCat_0", "click UserCat_0", "click DelCat");
+    [Fact]
+    public void CategoryIsDeletedAndItsSavesBecomeUncategorized()
+    {
+        var s = WithSaves(1);
+        Do("click AddCat", "type Job", "click TabAll", $"rclick {s[0]}", "click PickCat_0", "click UserCat_0", "click DelCat");
         Assert.Contains("Delete category \"Job\"?", Show());
         Do("yes");
         string screen = Show();
         Assert.Null(Line(screen, "UserCat_0"));
         Assert.Equal("TabAll: ALL (1)", Line(screen, "TabAll"));
         Assert.Equal("TabUncat: NONE (1)", Line(screen, "TabUncat"));
+        Assert.Equal(s, Rows(screen));
     }
 
     [Fact]
