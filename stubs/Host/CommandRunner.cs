@@ -105,7 +105,9 @@ namespace Host
                 case "type":
                 case "yes":
                 case "no":
-                    output = Answer(command, line.Length > 5 ? line.Substring(line.IndexOf("type", StringComparison.Ordinal) + 5) : "");
+                    // The typed text is the rest of the line after "type ", spaces kept.
+                    string rest = line.TrimStart();
+                    output = Answer(command, rest.Length > command.Length ? rest.Substring(command.Length + 1) : "");
                     break;
                 case "new-game":
                     Page.OnNewGame();
