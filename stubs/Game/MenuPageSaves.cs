@@ -32,6 +32,8 @@ public class MenuPageSaves : MonoBehaviour
 
     private static string SavesRoot => Path.Combine(Application.persistentDataPath, "saves");
 
+    private MenuElementSaveFile RowOf(string saveFileName) => saveFiles.FirstOrDefault(r => r != null && r.SaveFileName == saveFileName);
+
     internal static MenuPage Build(Transform canvas)
     {
         var font = TMP_FontAsset.CreateFontAsset(Font.CreateDynamicFontFromOSFont(new[] { "GameFont" }, 28));
@@ -152,7 +154,7 @@ public class MenuPageSaves : MonoBehaviour
     {
         currentSaveFileName = saveFileName;
         currentSaveFileBackups = backups ?? new List<string>();
-        var row = saveFiles.FirstOrDefault(r => r != null && r.SaveFileName == saveFileName);
+        var row = RowOf(saveFileName);
         if (row != null)
             UpdateSaveDetails(row, saveFileName);
         string file = Path.Combine(SavesRoot, saveFileName, saveFileName + ".es3");
@@ -192,7 +194,7 @@ public class MenuPageSaves : MonoBehaviour
         if (string.IsNullOrEmpty(currentSaveFileName))
             return;
         SemiFunc.SaveFileDelete(currentSaveFileName);
-        var row = saveFiles.FirstOrDefault(r => r != null && r.SaveFileName == currentSaveFileName);
+        var row = RowOf(currentSaveFileName);
         if (row != null)
         {
             saveFiles.Remove(row);
@@ -212,7 +214,7 @@ public class MenuPageSaves : MonoBehaviour
         File.Copy(Path.Combine(folder, currentSaveFileBackups[0] + ".es3"), Path.Combine(folder, currentSaveFileName + ".es3"), true);
         SemiFunc.DeleteFileSafe(Path.Combine(folder, currentSaveFileBackups[0] + ".es3"));
         var backups = StatsManager.instance.SaveFileGetBackups(currentSaveFileName, SavesRoot);
-        var row = saveFiles.FirstOrDefault(r => r != null && r.SaveFileName == currentSaveFileName);
+        var row = RowOf(currentSaveFileName);
         if (row != null)
         {
             row.SetSave(currentSaveFileName, backups);
