@@ -212,19 +212,24 @@ public class RuleTests : IDisposable
     }
 
     [Fact]
-    public void MovingStopsAtBothEndsAndSwapsInTheMiddle()
+    public void MovingStopsAtBothEndsAndAtThePinnedEdgeAndSwapsInTheMiddle()
     {
         var c = Catalog();
-        var saves = new[] { S("a", "A", 1), S("b", "B", 3), S("c", "C", 2) };
+        var saves = new[] { S("a", "A", 1), S("b", "B", 3), S("c", "C", 2), S("d", "D", 0) };
+        c.TogglePin("d");
         List<SaveSummary> shown = c.FilterAndSort(saves, "");
+        Assert.Equal(new[] { "d", "b", "c", "a" }, Folders(shown));
 
-        Assert.False(c.MoveSaveInVisibleOrder(shown, saves, "b", -1));
+        Assert.False(c.MoveSaveInVisibleOrder(shown, saves, "d", -1));
         Assert.False(c.MoveSaveInVisibleOrder(shown, saves, "a", +1));
+        Assert.False(c.MoveSaveInVisibleOrder(shown, saves, "d", +1));
+        Assert.False(c.MoveSaveInVisibleOrder(shown, saves, "b", -1));
         Assert.Equal(SaveSortMode.DateDesc, c.Data.SortMode);
+        Assert.Empty(c.Data.CustomOrder);
         Assert.True(c.MoveSaveInVisibleOrder(shown, saves, "c", -1));
 
         Assert.Equal(SaveSortMode.CustomOrder, c.Data.SortMode);
-        Assert.Equal(new[] { "c", "b", "a" }, Folders(c.FilterAndSort(saves, "")));
+        Assert.Equal(new[] { "d", "c", "b", "a" }, Folders(c.FilterAndSort(saves, "")));
     }
 
     [Fact]

@@ -43,24 +43,11 @@ namespace Lorrato.RepoSaveOrganizer.Core
             return Data.Categories.FirstOrDefault(c => string.Equals(c.Id, categoryId, StringComparison.OrdinalIgnoreCase));
         }
 
-        // Callers reject blank names first; a blank name here is a programming error.
         public SaveCategory CreateCategory(string name)
         {
-            if (string.IsNullOrWhiteSpace(name))
-            {
-                throw new ArgumentException("A category name must not be blank.", nameof(name));
-            }
-
-            string id;
-            do
-            {
-                id = Guid.NewGuid().ToString("N").Substring(0, 12);
-            }
-            while (FindCategory(id) != null);
-
             var category = new SaveCategory
             {
-                Id = id,
+                Id = Guid.NewGuid().ToString("N").Substring(0, 12),
                 Name = name.Trim(),
                 ColorHex = Palette[Data.Categories.Count % Palette.Length]
             };
@@ -148,10 +135,6 @@ namespace Lorrato.RepoSaveOrganizer.Core
         // A null or empty id makes the saves uncategorized. An unknown id changes nothing.
         public void AssignCategory(IEnumerable<string> saveFolders, string categoryId)
         {
-            if (saveFolders == null)
-            {
-                return;
-            }
             SaveCategory category = null;
             if (!string.IsNullOrEmpty(categoryId))
             {
@@ -164,10 +147,6 @@ namespace Lorrato.RepoSaveOrganizer.Core
 
             foreach (string folderName in saveFolders)
             {
-                if (string.IsNullOrWhiteSpace(folderName))
-                {
-                    continue;
-                }
                 if (category == null)
                 {
                     Data.SaveCategoryIds.Remove(folderName);
@@ -211,10 +190,6 @@ namespace Lorrato.RepoSaveOrganizer.Core
         // The copy takes the source's category and pin state (not its manual-order place).
         public void CopySaveMetadata(string fromFolder, string toFolder)
         {
-            if (string.IsNullOrWhiteSpace(fromFolder) || string.IsNullOrWhiteSpace(toFolder))
-            {
-                return;
-            }
             SaveCategory category = GetSaveCategory(fromFolder);
             if (category != null)
             {
@@ -239,11 +214,7 @@ namespace Lorrato.RepoSaveOrganizer.Core
         // Forgets the category, pin and manual-order place of deleted saves.
         public void RemoveSaveMetadata(IEnumerable<string> saveFolders)
         {
-            if (saveFolders == null)
-            {
-                return;
-            }
-            var removed = new HashSet<string>(saveFolders.Where(f => !string.IsNullOrEmpty(f)), StringComparer.OrdinalIgnoreCase);
+            var removed = new HashSet<string>(saveFolders, StringComparer.OrdinalIgnoreCase);
             if (removed.Count == 0)
             {
                 return;
@@ -276,25 +247,27 @@ namespace Lorrato.RepoSaveOrganizer.Core
         }
 
         // Swaps the save with the visible row delta places away (-1 up, +1 down) in the manual
-        // order, switching to CustomOrder first if needed. False when the save is not visible or
-        // the target is past either end of the visible list.
+        // order, switching to CustomOrder first if needed. False when the save is not visible,
+        // the target is past either end of the visible list, or only one of the two is pinned
+        // (pinned rows always come first, so that swap could never show).
         public bool MoveSaveInVisibleOrder(IReadOnlyList<SaveSummary> visible, IEnumerable<SaveSummary> all, string saveFolder, int delta)
         {
-            if (visible == null || string.IsNullOrEmpty(saveFolder) || delta == 0)
+            if (delta == 0)
             {
                 return false;
             }
             int index = -1;
             for (int i = 0; i < visible.Count; i++)
             {
-                if (visible[i] != null && string.Equals(visible[i].FolderName, saveFolder, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(visible[i].FolderName, saveFolder, StringComparison.OrdinalIgnoreCase))
                 {
                     index = i;
                     break;
                 }
             }
             int target = index + delta;
-            if (index < 0 || target < 0 || target >= visible.Count || visible[target] == null)
+            if (index < 0 || target < 0 || target >= visible.Count
+                || IsPinned(saveFolder) != IsPinned(visible[target].FolderName))
             {
                 return false;
             }
@@ -308,8 +281,8 @@ namespace Lorrato.RepoSaveOrganizer.Core
             // Saves missing from the manual order sort last by folder name; appending them in
             // that order gives each one a place without changing what is shown.
             var known = new HashSet<string>(Data.CustomOrder, StringComparer.OrdinalIgnoreCase);
-            var missing = visible.Concat(all ?? Enumerable.Empty<SaveSummary>())
-                .Where(s => s != null && !string.IsNullOrEmpty(s.FolderName) && !known.Contains(s.FolderName))
+            var missing = visible.Concat(all)
+                .Where(s => !known.Contains(s.FolderName))
                 .Select(s => s.FolderName)
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .OrderBy(f => f, StringComparer.OrdinalIgnoreCase)
@@ -328,11 +301,7 @@ namespace Lorrato.RepoSaveOrganizer.Core
         // Counts by filter only; the search query plays no part.
         public int CountForFilter(IEnumerable<SaveSummary> summaries, CategoryFilterKind kind, string categoryId = null)
         {
-            if (summaries == null)
-            {
-                return 0;
-            }
-            return summaries.Count(s => s != null && MatchesFilter(s, kind, categoryId));
+            return summaries.Count(s => MatchesFilter(s, kind, categoryId));
         }
 
         // The saves passing the active filter and the search, pinned first, each part in the
@@ -340,15 +309,10 @@ namespace Lorrato.RepoSaveOrganizer.Core
         public List<SaveSummary> FilterAndSort(IEnumerable<SaveSummary> summaries, string searchQuery)
         {
             var result = new List<SaveSummary>();
-            if (summaries == null)
-            {
-                return result;
-            }
             string query = (searchQuery ?? "").Trim();
             foreach (SaveSummary summary in summaries)
             {
-                if (summary != null
-                    && MatchesFilter(summary, Data.ActiveFilterKind, Data.ActiveCategoryId)
+                if (MatchesFilter(summary, Data.ActiveFilterKind, Data.ActiveCategoryId)
                     && MatchesSearch(summary, query))
                 {
                     result.Add(summary);
@@ -451,10 +415,7 @@ namespace Lorrato.RepoSaveOrganizer.Core
         {
             var seeded = new List<string>();
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            IEnumerable<string> front = (currentOrder ?? Enumerable.Empty<SaveSummary>())
-                .Where(s => s != null)
-                .Select(s => s.FolderName);
-            foreach (string folderName in front.Concat(Data.CustomOrder))
+            foreach (string folderName in currentOrder.Select(s => s.FolderName).Concat(Data.CustomOrder))
             {
                 if (!string.IsNullOrEmpty(folderName) && seen.Add(folderName))
                 {
@@ -468,7 +429,7 @@ namespace Lorrato.RepoSaveOrganizer.Core
         {
             try
             {
-                if (!string.IsNullOrEmpty(path) && File.Exists(path))
+                if (File.Exists(path))
                 {
                     // The new data's case-insensitive collections are filled, not replaced.
                     return JsonConvert.DeserializeObject<SaveManagerCatalogData>(File.ReadAllText(path));
@@ -485,17 +446,9 @@ namespace Lorrato.RepoSaveOrganizer.Core
         // tries again.
         private void Save()
         {
-            if (string.IsNullOrEmpty(filePath))
-            {
-                return;
-            }
             try
             {
-                string directory = Path.GetDirectoryName(Path.GetFullPath(filePath));
-                if (!string.IsNullOrEmpty(directory))
-                {
-                    Directory.CreateDirectory(directory);
-                }
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(filePath)));
                 File.WriteAllText(filePath, JsonConvert.SerializeObject(Data, Formatting.Indented));
             }
             catch (IOException)

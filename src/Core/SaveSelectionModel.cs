@@ -19,7 +19,7 @@ namespace Lorrato.RepoSaveOrganizer.Core
 
         public bool IsChecked(string folderName)
         {
-            return !string.IsNullOrEmpty(folderName) && checkedSet.Contains(folderName);
+            return checkedSet.Contains(folderName);
         }
 
         // Without Shift, or when the previous anchor is no longer in the visible list, only this
@@ -27,12 +27,7 @@ namespace Lorrato.RepoSaveOrganizer.Core
         // is checked. Either way this row becomes the new anchor.
         public void Toggle(string folderName, bool shiftHeld, List<string> visibleList)
         {
-            if (string.IsNullOrEmpty(folderName))
-            {
-                return;
-            }
-
-            if (shiftHeld && anchorFolder != null && visibleList != null)
+            if (shiftHeld && anchorFolder != null)
             {
                 int from = IndexOfIgnoreCase(visibleList, anchorFolder);
                 int to = IndexOfIgnoreCase(visibleList, folderName);
@@ -62,10 +57,6 @@ namespace Lorrato.RepoSaveOrganizer.Core
 
         public void SelectAllVisible(List<string> visibleList)
         {
-            if (visibleList == null)
-            {
-                return;
-            }
             foreach (string folderName in visibleList)
             {
                 Add(folderName);
@@ -75,21 +66,16 @@ namespace Lorrato.RepoSaveOrganizer.Core
         // Checked saves outside the visible list stay checked.
         public void UncheckVisible(List<string> visibleList)
         {
-            if (visibleList == null)
-            {
-                return;
-            }
             foreach (string folderName in visibleList)
             {
                 Remove(folderName);
             }
         }
 
-        // False for an empty (or null) list, so "select all" is offered there rather than
-        // "uncheck all".
+        // False for an empty list, so "select all" is offered there rather than "uncheck all".
         public bool AreAllVisibleChecked(List<string> visibleList)
         {
-            if (visibleList == null || visibleList.Count == 0)
+            if (visibleList.Count == 0)
             {
                 return false;
             }
@@ -106,11 +92,6 @@ namespace Lorrato.RepoSaveOrganizer.Core
         // Drops checked saves (and the anchor) whose folder is not in the existing set.
         public void PruneMissing(HashSet<string> existing)
         {
-            if (existing == null)
-            {
-                Clear();
-                return;
-            }
             foreach (string folderName in checkedOrder.ToArray())
             {
                 if (!existing.Contains(folderName))
@@ -126,7 +107,7 @@ namespace Lorrato.RepoSaveOrganizer.Core
 
         public void Remove(string folderName)
         {
-            if (string.IsNullOrEmpty(folderName) || !checkedSet.Remove(folderName))
+            if (!checkedSet.Remove(folderName))
             {
                 return;
             }
@@ -146,7 +127,7 @@ namespace Lorrato.RepoSaveOrganizer.Core
 
         private void Add(string folderName)
         {
-            if (!string.IsNullOrEmpty(folderName) && checkedSet.Add(folderName))
+            if (checkedSet.Add(folderName))
             {
                 checkedOrder.Add(folderName);
             }

@@ -7,7 +7,7 @@ using BepInEx.Logging;
 
 namespace BepInEx
 {
-    /// <summary>Marks a plug-in class with its GUID, display name and version.</summary>
+    /// <summary>Marks a plug-in class with its GUID and display name; the version is not kept.</summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false, Inherited = false)]
     public sealed class BepInPlugin : Attribute
     {
@@ -15,12 +15,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     /// <summary>
@@ -33,7 +31,7 @@ namespace BepInEx
         {
             var meta = GetType().GetCustomAttribute<BepInPlugin>(inherit: false);
             Logger = new ManualLogSource(meta.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), saveOnInit: false);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"));
         }
 
         protected ConfigFile Config { get; }

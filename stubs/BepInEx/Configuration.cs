@@ -20,7 +20,7 @@ namespace BepInEx.Configuration
         private readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
         private readonly List<(string Section, string Key, string Value)> unbound = new List<(string, string, string)>();
 
-        public ConfigFile(string configPath, bool saveOnInit)
+        public ConfigFile(string configPath)
         {
             path = configPath;
             string section = "";
@@ -33,8 +33,6 @@ namespace BepInEx.Configuration
                 else if (!line.StartsWith("#", StringComparison.Ordinal) && eq > 0)
                     unbound.Add((section, line.Substring(0, eq).Trim(), line.Substring(eq + 1).Trim()));
             }
-            if (saveOnInit)
-                Save();
         }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)

@@ -1,5 +1,4 @@
-// Stand-in for Easy Save 3 (ES3): key -> value save files stored as one JSON object, optionally
-// AES-encrypted, written straight to disk (Location.File) or kept in memory per path until
+// Stand-in for Easy Save 3 (ES3): key -> value save files stored as one AES-encrypted JSON object, written straight to disk (Location.File) or kept in memory per path until
 // StoreCachedFile (Location.Cache).
 using System;
 using System.Collections.Generic;
@@ -13,7 +12,7 @@ public class ES3Settings
 {
     public string path;
     public ES3.Location location = ES3.Location.File;
-    public ES3.EncryptionType encryptionType = ES3.EncryptionType.None;
+    public ES3.EncryptionType encryptionType;
     public string encryptionPassword = "";
 
     public ES3Settings(string path, ES3.EncryptionType encryptionType, string encryptionPassword)
@@ -32,7 +31,7 @@ public class ES3Settings
 public static class ES3
 {
     public enum Location { File, Cache }
-    public enum EncryptionType { None, AES }
+    public enum EncryptionType { AES }
 
     private const int IvLength = 16;
 
@@ -88,29 +87,22 @@ public static class ES3
         if (!File.Exists(path))
             return null;
         byte[] bytes = File.ReadAllBytes(path);
-        if (settings.encryptionType == EncryptionType.AES)
-        {
-            using Aes aes = Aes.Create();
-            aes.Key = DeriveKey(settings.encryptionPassword, bytes.AsSpan(0, IvLength).ToArray());
-            bytes = aes.DecryptCbc(bytes.AsSpan(IvLength), bytes.AsSpan(0, IvLength), PaddingMode.PKCS7);
-        }
+        using Aes aes = Aes.Create();
+        aes.Key = DeriveKey(settings.encryptionPassword, bytes.AsSpan(0, IvLength).ToArray());
+        bytes = aes.DecryptCbc(bytes.AsSpan(IvLength), bytes.AsSpan(0, IvLength), PaddingMode.PKCS7);
         return JObject.Parse(new UTF8Encoding(false, true).GetString(bytes));
     }
 
-    // File layout with AES: a random 16-byte IV, then AES-CBC/PKCS7 ciphertext. The IV is also the key's salt.
+    // File layout: a random 16-byte IV, then AES-CBC/PKCS7 ciphertext. The IV is also the key's salt.
     private static void WriteFile(string path, JObject data, ES3Settings settings)
     {
-        byte[] bytes = Encoding.UTF8.GetBytes(data.ToString(Formatting.None));
-        if (settings.encryptionType == EncryptionType.AES)
-        {
-            byte[] iv = RandomNumberGenerator.GetBytes(IvLength);
-            using Aes aes = Aes.Create();
-            aes.Key = DeriveKey(settings.encryptionPassword, iv);
-            byte[] cipher = aes.EncryptCbc(bytes, iv, PaddingMode.PKCS7);
-            bytes = new byte[IvLength + cipher.Length];
-            iv.CopyTo(bytes, 0);
-            cipher.CopyTo(bytes, IvLength);
-        }
+        byte[] iv = RandomNumberGenerator.GetBytes(IvLength);
+        using Aes aes = Aes.Create();
+        aes.Key = DeriveKey(settings.encryptionPassword, iv);
+        byte[] cipher = aes.EncryptCbc(Encoding.UTF8.GetBytes(data.ToString(Formatting.None)), iv, PaddingMode.PKCS7);
+        byte[] bytes = new byte[IvLength + cipher.Length];
+        iv.CopyTo(bytes, 0);
+        cipher.CopyTo(bytes, IvLength);
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         File.WriteAllBytes(path, bytes);
     }

@@ -6,15 +6,15 @@ using System.IO;
 using UnityEngine;
 using UnityEngine.Events;
 
-public enum MenuPageIndex { Main, Saves }
+public enum MenuPageIndex { Saves }
 
-public enum InputKey { Confirm, Back }
+public enum InputKey { Back }
 
 public class MenuManager : MonoBehaviour
 {
     public static MenuManager instance;
 
-    public enum MenuClickEffectType { Action, Confirm, Deny, Dud, Slight }
+    public enum MenuClickEffectType { Confirm, Deny, Slight }
 
     /// <summary>An open pop-up as a player sees it: header, body, input field, buttons and their actions.</summary>
     public class PopUp
@@ -43,14 +43,14 @@ public class MenuManager : MonoBehaviour
         rect.sizeDelta = new Vector2(720f, 405f);
     }
 
-    /// <summary>Closes the page that is open and opens a new one of the given kind.</summary>
+    /// <summary>Closes the page that is open and opens a new one.</summary>
     public void PageOpen(MenuPageIndex index)
     {
         PageCloseAllAddedOnTop();
         if (currentMenuPage != null)
             Destroy(currentMenuPage.gameObject);
         currentMenuPageIndex = index;
-        currentMenuPage = index == MenuPageIndex.Saves ? MenuPageSaves.Build(transform) : null;
+        currentMenuPage = MenuPageSaves.Build(transform);
     }
 
     public void MenuEffectClick(MenuClickEffectType effectType, MenuPage parentPage = null, float pitch = -1f, float volume = -1f, bool soundOnly = false, bool alwaysPlay = false)
@@ -130,7 +130,6 @@ public class MenuManager : MonoBehaviour
 
 public class MenuPage : MonoBehaviour
 {
-    public MenuPageIndex menuPageIndex;
     private bool pageIsInteractable = true;
 
     public void SetInteractable(bool interactable) => pageIsInteractable = interactable;
@@ -168,9 +167,7 @@ public class MenuSelectableElement : MonoBehaviour
 
 public class MenuElementAnimations : MonoBehaviour
 {
-    private Vector2 initialPosition;
-
-    public void UIAniNewInitialPosition(Vector2 position) => initialPosition = position;
+    public void UIAniNewInitialPosition(Vector2 position) { }
 }
 
 /// <summary>
@@ -225,7 +222,7 @@ public static class SemiFunc
 
     public static bool InputUIClick() => Input.GetMouseButtonDown(0);
 
-    public static bool InputDown(InputKey key) => key == InputKey.Back && Input.GetKeyDown(KeyCode.Escape);
+    public static bool InputDown(InputKey key) => Input.GetKeyDown(KeyCode.Escape);
 
     public static float MenuGetPitchFromYPos(RectTransform rect) => 1f + rect.localPosition.y / 1000f;
 

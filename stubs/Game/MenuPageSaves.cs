@@ -18,7 +18,6 @@ public class MenuPageSaves : MonoBehaviour
     public Transform saveFilePosition;
     public RectTransform saveFileInfo;
     public MenuScrollBox menuScrollBox;
-    public TextMeshProUGUI newGameButtonText;
     public int maxSaveFiles;
 
     private MenuPage menuPage;
@@ -28,7 +27,6 @@ public class MenuPageSaves : MonoBehaviour
     private string currentSaveFileName = "";
     private List<string> currentSaveFileBackups = new List<string>();
     private float saveFileYOffset;
-    private MenuElementSaveFile newGameNavigationDown;
 
     private static string SavesRoot => Path.Combine(Application.persistentDataPath, "saves");
 
@@ -46,7 +44,6 @@ public class MenuPageSaves : MonoBehaviour
         rect.pivot = Vector2.zero;
 
         var page = go.AddComponent<MenuPage>();
-        page.menuPageIndex = MenuPageIndex.Saves;
         var saves = go.AddComponent<MenuPageSaves>();
         saves.menuPage = page;
         saves.gameModeHeader = Text(rect, "GameModeHeader", font, "SINGLEPLAYER", new Vector2(190f, 388f), new Vector2(300f, 20f));
@@ -63,7 +60,7 @@ public class MenuPageSaves : MonoBehaviour
         saves.saveFileInfo = Child(rect, "SaveFileInfo", new Vector2(540f, 200f), new Vector2(300f, 200f));
         saves.saveInfoHeader = Text(saves.saveFileInfo, "InfoHeader", font, "", new Vector2(0f, 80f), new Vector2(280f, 24f));
         saves.saveInfoBody = Text(saves.saveFileInfo, "InfoBody", font, "", new Vector2(0f, 20f), new Vector2(280f, 80f));
-        saves.newGameButtonText = Text(rect, "NewGameButton", font, "NEW GAME", new Vector2(190f, 30f), new Vector2(160f, 24f));
+        Text(rect, "NewGameButton", font, "NEW GAME", new Vector2(190f, 30f), new Vector2(160f, 24f));
         saves.GoBackToDefaultInfo();
 
         // The row prefab is kept out of the page, as an asset is.
@@ -123,7 +120,6 @@ public class MenuPageSaves : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateNewGameNavigation()
     {
-        newGameNavigationDown = saveFiles.FirstOrDefault();
     }
 
     /// <summary>Fills a row from its save file: team name, level, date and time played.</summary>

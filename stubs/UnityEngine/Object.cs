@@ -9,7 +9,7 @@ using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
 
     public class Object
     {
@@ -124,8 +124,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         private bool active = true;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -139,7 +137,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -147,8 +144,6 @@ namespace UnityEngine
         public void SetActive(bool value) => active = value;
 
         public T GetComponent<T>() => (T)(object)components.FirstOrDefault(c => c is T);
-
-        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -175,7 +170,6 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; private set; }
         public Transform transform => gameObject.transform;
-        public override string name { get => gameObject.name; set => gameObject.name = value; }
 
         internal void Attach(GameObject owner) => gameObject = owner;
 
@@ -190,10 +184,7 @@ namespace UnityEngine
         public T GetComponent<T>() => gameObject.GetComponent<T>();
     }
 
-    public class Behaviour : Component
-    {
-        public bool enabled { get; set; } = true;
-    }
+    public class Behaviour : Component { }
 
     /// <summary>
     /// Unity's messages, found by name whatever their access: Awake when added, Start before the first
@@ -246,7 +237,7 @@ namespace UnityEngine
         {
             foreach (var behaviour in Enumerable.Reverse(Live.ToList()))
             {
-                if (behaviour.destroyed || !behaviour.enabled || !behaviour.gameObject.activeInHierarchy)
+                if (behaviour.destroyed || !behaviour.gameObject.activeInHierarchy)
                     continue;
                 if (!behaviour.started)
                 {
@@ -267,12 +258,9 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
         public Quaternion localRotation { get; set; } = Quaternion.identity;
 
-        public Transform parent { get => parentTransform; set => SetParent(value); }
+        public Transform parent => parentTransform;
         public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
-
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
 
         // Nothing is drawn, so local values are kept whether or not the world position stays.
         public void SetParent(Transform newParent, bool worldPositionStays)
@@ -281,8 +269,6 @@ namespace UnityEngine
             parentTransform = newParent;
             newParent?.children.Add(this);
         }
-
-        public int GetSiblingIndex() => parentTransform?.children.IndexOf(this) ?? 0;
 
         public void SetSiblingIndex(int index)
         {

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's time, input, application paths and asset holders. The host sets the
-// input for a frame and the data path; textures, sprites and fonts only hold what is set on them.
+// input for a frame and the data path; textures, sprites and fonts hold nothing that is read.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -10,7 +10,7 @@ namespace UnityEngine
         public static float unscaledDeltaTime => 1f / 60f;
     }
 
-    public enum KeyCode { None, A, D, F, N, F2, Delete, Escape, LeftShift, RightShift, LeftControl, RightControl }
+    public enum KeyCode { A, D, F, N, F2, Delete, Escape, LeftShift, RightShift, LeftControl, RightControl }
 
     public static class Input
     {
@@ -41,42 +41,28 @@ namespace UnityEngine
         public static string persistentDataPath { get; set; } = "";
     }
 
-    public enum FilterMode { Point, Bilinear }
-    public enum TextureWrapMode { Repeat, Clamp }
+    public enum FilterMode { Point }
+    public enum TextureWrapMode { Clamp }
     public enum TextureFormat { RGBA32 = 4 }
 
     public class Texture2D : Object
     {
-        private Color32[] pixels;
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { }
 
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain)
-        {
-            this.width = width;
-            this.height = height;
-        }
-
-        public int width { get; }
-        public int height { get; }
         public FilterMode filterMode { get; set; }
         public TextureWrapMode wrapMode { get; set; }
 
-        public void SetPixels32(Color32[] colors) => pixels = colors;
+        public void SetPixels32(Color32[] colors) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite();
     }
 
     public class Font : Object
     {
-        public string[] fontNames { get; private set; }
-        public int fontSize { get; private set; }
-
-        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font { name = fontnames[0], fontNames = fontnames, fontSize = size };
+        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font { name = fontnames[0] };
     }
 }

@@ -28,7 +28,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction> listeners = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveAllListeners() => listeners.Clear();
 
         public void Invoke()
         {
@@ -40,16 +39,15 @@ namespace UnityEngine.Events
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { Left, Center, Right, Midline, MidlineLeft, MidlineRight }
-    public enum TextWrappingModes { NoWrap, Normal }
-    public enum TextOverflowModes { Overflow, Ellipsis }
+    public enum TextAlignmentOptions { Center, Midline, MidlineRight }
+    public enum TextWrappingModes { NoWrap }
+    public enum TextOverflowModes { Ellipsis }
 
     public class TMP_FontAsset : Object
     {
-        public Font sourceFontFile { get; private set; }
         public List<TMP_FontAsset> fallbackFontAssetTable { get; set; }
 
-        public static TMP_FontAsset CreateFontAsset(Font font) => new TMP_FontAsset { name = font.name, sourceFontFile = font };
+        public static TMP_FontAsset CreateFontAsset(Font font) => new TMP_FontAsset { name = font.name };
     }
 
     public class TextMeshProUGUI : MonoBehaviour
@@ -59,7 +57,7 @@ namespace TMPro
         public float fontSize { get; set; } = 36f;
         public Color color { get; set; } = Color.white;
         public TextAlignmentOptions alignment { get; set; }
-        public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
+        public TextWrappingModes textWrappingMode { get; set; }
         public TextOverflowModes overflowMode { get; set; }
         public bool richText { get; set; } = true;
         public bool raycastTarget { get; set; } = true;

@@ -14,16 +14,12 @@ namespace UnityEngine
         public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
-        public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-        public override string ToString() => $"({x:F2}, {y:F2})";
     }
 
     public struct Vector3
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3(float x, float y) : this(x, y, 0f) { }
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 one => new Vector3(1f, 1f, 1f);
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
@@ -95,7 +91,7 @@ namespace UnityEngine
 
     public static class ColorUtility
     {
-        /// <summary>Parses #RGB, #RRGGBB and #RRGGBBAA; anything else fails and gives clear black.</summary>
+        /// <summary>Parses #RGB, #RRGGBB and #RRGGBBAA; anything else fails and gives opaque black.</summary>
         public static bool TryParseHtmlString(string htmlString, out Color color)
         {
             color = new Color(0f, 0f, 0f, 1f);
