@@ -210,12 +210,7 @@ public class MenuPageSaves : MonoBehaviour
         File.Copy(Path.Combine(folder, currentSaveFileBackups[0] + ".es3"), Path.Combine(folder, currentSaveFileName + ".es3"), true);
         SemiFunc.DeleteFileSafe(Path.Combine(folder, currentSaveFileBackups[0] + ".es3"));
         var backups = StatsManager.instance.SaveFileGetBackups(currentSaveFileName, SavesRoot);
-        var row = RowOf(currentSaveFileName);
-        if (row != null)
-        {
-            row.SetSave(currentSaveFileName, backups);
-            UpdateSaveDetails(row, currentSaveFileName);
-        }
+        RowOf(currentSaveFileName)?.SetSave(currentSaveFileName, backups);
         SaveFileSelected(currentSaveFileName, backups);
     }
 }

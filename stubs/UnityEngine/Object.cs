@@ -184,13 +184,11 @@ namespace UnityEngine
         public T GetComponent<T>() => gameObject.GetComponent<T>();
     }
 
-    public class Behaviour : Component { }
-
     /// <summary>
     /// Unity's messages, found by name whatever their access: Awake when added, Start before the first
     /// Update, Update once a frame while active in the hierarchy, OnDestroy when destroyed.
     /// </summary>
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         private static readonly List<MonoBehaviour> Live = new List<MonoBehaviour>();
         private static readonly Dictionary<(Type, string), MethodInfo> Messages = new Dictionary<(Type, string), MethodInfo>();
