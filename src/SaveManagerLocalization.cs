@@ -1,3 +1,7 @@
+using System;
+using System.Reflection;
+using HarmonyLib;
+using Lorrato.RepoSaveOrganizer.Core;
 using UnityEngine;
 
 namespace Lorrato.RepoSaveOrganizer
@@ -13,7 +17,7 @@ namespace Lorrato.RepoSaveOrganizer
         /// found, so a failed lookup is not retried on every call.
         /// </summary>
         private static bool localeResolved;
-        private static System.Reflection.MethodInfo localeGetCodeMethod;
+        private static MethodInfo localeGetCodeMethod;
 
         /// <summary>True when UI should use Japanese strings.</summary>
         public static bool IsJapanese()
@@ -33,10 +37,10 @@ namespace Lorrato.RepoSaveOrganizer
             {
                 if (!localeResolved)
                 {
-                    System.Type semiFunc = HarmonyLib.AccessTools.TypeByName("SemiFunc");
+                    Type semiFunc = AccessTools.TypeByName("SemiFunc");
                     localeGetCodeMethod = semiFunc == null
                         ? null
-                        : HarmonyLib.AccessTools.Method(semiFunc, "LocaleGetCode", null, null);
+                        : AccessTools.Method(semiFunc, "LocaleGetCode");
                     localeResolved = true;
                 }
 
@@ -45,7 +49,7 @@ namespace Lorrato.RepoSaveOrganizer
                 {
                     // This is a prefix match with ordinal ignore-case, so "ja", "JA" and "ja-JP"
                     // all select Japanese.
-                    return code.StartsWith("ja", System.StringComparison.OrdinalIgnoreCase);
+                    return code.StartsWith("ja", StringComparison.OrdinalIgnoreCase);
                 }
             }
             catch
@@ -70,28 +74,28 @@ namespace Lorrato.RepoSaveOrganizer
         /// <summary>
         /// Short label for the sort button. Any mode without a case gets a plain "SORT".
         /// </summary>
-        public static string SortLabel(global::Lorrato.RepoSaveOrganizer.Core.SaveSortMode mode)
+        public static string SortLabel(SaveSortMode mode)
         {
             bool jp = IsJapanese();
             switch (mode)
             {
-                case global::Lorrato.RepoSaveOrganizer.Core.SaveSortMode.DateDesc:
+                case SaveSortMode.DateDesc:
                     return jp ? "並替: 更新↓" : "SORT: NEWEST";
-                case global::Lorrato.RepoSaveOrganizer.Core.SaveSortMode.DateAsc:
+                case SaveSortMode.DateAsc:
                     return jp ? "並替: 更新↑" : "SORT: OLDEST";
-                case global::Lorrato.RepoSaveOrganizer.Core.SaveSortMode.LevelDesc:
+                case SaveSortMode.LevelDesc:
                     return jp ? "並替: Lv↓" : "SORT: LV HIGH";
-                case global::Lorrato.RepoSaveOrganizer.Core.SaveSortMode.LevelAsc:
+                case SaveSortMode.LevelAsc:
                     return jp ? "並替: Lv↑" : "SORT: LV LOW";
-                case global::Lorrato.RepoSaveOrganizer.Core.SaveSortMode.HaulDesc:
+                case SaveSortMode.HaulDesc:
                     return jp ? "並替: 総額↓" : "SORT: HAUL";
-                case global::Lorrato.RepoSaveOrganizer.Core.SaveSortMode.CurrencyDesc:
+                case SaveSortMode.CurrencyDesc:
                     return jp ? "並替: 所持金↓" : "SORT: MONEY";
-                case global::Lorrato.RepoSaveOrganizer.Core.SaveSortMode.PlayTimeDesc:
+                case SaveSortMode.PlayTimeDesc:
                     return jp ? "並替: 時間↓" : "SORT: TIME";
-                case global::Lorrato.RepoSaveOrganizer.Core.SaveSortMode.NameAsc:
+                case SaveSortMode.NameAsc:
                     return jp ? "並替: 名前A-Z" : "SORT: NAME";
-                case global::Lorrato.RepoSaveOrganizer.Core.SaveSortMode.CustomOrder:
+                case SaveSortMode.CustomOrder:
                     return jp ? "並替: 手動▲▼" : "SORT: CUSTOM";
                 default:
                     return jp ? "並替" : "SORT";
@@ -123,28 +127,28 @@ namespace Lorrato.RepoSaveOrganizer
         /// <summary>
         /// Longer names for the sort picker. The default is English "Sort" in both languages.
         /// </summary>
-        public static string SortModeShortName(global::Lorrato.RepoSaveOrganizer.Core.SaveSortMode mode)
+        public static string SortModeShortName(SaveSortMode mode)
         {
             bool jp = IsJapanese();
             switch (mode)
             {
-                case global::Lorrato.RepoSaveOrganizer.Core.SaveSortMode.DateDesc:
+                case SaveSortMode.DateDesc:
                     return jp ? "更新日時 (新→古)" : "Newest First";
-                case global::Lorrato.RepoSaveOrganizer.Core.SaveSortMode.DateAsc:
+                case SaveSortMode.DateAsc:
                     return jp ? "更新日時 (古→新)" : "Oldest First";
-                case global::Lorrato.RepoSaveOrganizer.Core.SaveSortMode.LevelDesc:
+                case SaveSortMode.LevelDesc:
                     return jp ? "レベル (高→低)" : "Level (High → Low)";
-                case global::Lorrato.RepoSaveOrganizer.Core.SaveSortMode.LevelAsc:
+                case SaveSortMode.LevelAsc:
                     return jp ? "レベル (低→高)" : "Level (Low → High)";
-                case global::Lorrato.RepoSaveOrganizer.Core.SaveSortMode.HaulDesc:
+                case SaveSortMode.HaulDesc:
                     return jp ? "総獲得額 (多→少)" : "Total Haul";
-                case global::Lorrato.RepoSaveOrganizer.Core.SaveSortMode.CurrencyDesc:
+                case SaveSortMode.CurrencyDesc:
                     return jp ? "所持金 (多→少)" : "Current Money";
-                case global::Lorrato.RepoSaveOrganizer.Core.SaveSortMode.PlayTimeDesc:
+                case SaveSortMode.PlayTimeDesc:
                     return jp ? "プレイ時間 (長→短)" : "Play Time";
-                case global::Lorrato.RepoSaveOrganizer.Core.SaveSortMode.NameAsc:
+                case SaveSortMode.NameAsc:
                     return jp ? "チーム名 (A→Z)" : "Team Name (A → Z)";
-                case global::Lorrato.RepoSaveOrganizer.Core.SaveSortMode.CustomOrder:
+                case SaveSortMode.CustomOrder:
                     return jp ? "手動並び替え (▲▼)" : "Custom Order (▲▼)";
                 default:
                     return "Sort";

@@ -1,7 +1,11 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using HarmonyLib;
+using Lorrato.RepoSaveOrganizer.Core;
 using UnityEngine;
 
 namespace Lorrato.RepoSaveOrganizer
@@ -144,16 +148,16 @@ namespace Lorrato.RepoSaveOrganizer
                     return;
                 }
 
-                global::Lorrato.RepoSaveOrganizer.Core.SaveManagerCatalog catalog = Plugin.GetSharedCatalog();
+                SaveManagerCatalog catalog = Plugin.GetSharedCatalog();
                 // Only a specific category view auto-assigns. All, pinned and uncategorized views
                 // leave the new save unassigned.
-                if (catalog.Data.ActiveFilterKind == global::Lorrato.RepoSaveOrganizer.Core.CategoryFilterKind.Category
+                if (catalog.Data.ActiveFilterKind == CategoryFilterKind.Category
                     && !string.IsNullOrEmpty(catalog.Data.ActiveCategoryId))
                 {
                     catalog.AssignCategory(new[] { currentName }, catalog.Data.ActiveCategoryId);
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Plugin.Log.LogWarning($"[SaveManager] Auto-assign category on SaveFileCreate warning: {ex.Message}");
             }
@@ -166,14 +170,14 @@ namespace Lorrato.RepoSaveOrganizer
         public static int GetConfiguredMaxBackups()
         {
             int limit = Plugin.MaxBackupsPerSave != null ? Plugin.MaxBackupsPerSave.Value : 10;
-            return System.Math.Max(1, limit);
+            return Math.Max(1, limit);
         }
 
         [HarmonyPatch(typeof(StatsManager), "SaveGame")]
         [HarmonyTranspiler]
-        private static System.Collections.Generic.IEnumerable<CodeInstruction> StatsManager_SaveGame_Transpiler(System.Collections.Generic.IEnumerable<CodeInstruction> instructions)
+        private static IEnumerable<CodeInstruction> StatsManager_SaveGame_Transpiler(IEnumerable<CodeInstruction> instructions)
         {
-            System.Collections.Generic.List<CodeInstruction> code = new System.Collections.Generic.List<CodeInstruction>(instructions);
+            List<CodeInstruction> code = new List<CodeInstruction>(instructions);
             MethodInfo configLimitProvider = AccessTools.Method(typeof(SaveManagerPatches), "GetConfiguredMaxBackups");
             if (configLimitProvider == null)
             {
@@ -185,7 +189,7 @@ namespace Lorrato.RepoSaveOrganizer
             for (int i = 0; i < code.Count - 1; i++)
             {
                 // The constant 3 may be encoded as ldc.i4.3 or as ldc.i4.s with operand 3.
-                bool isConstThree = code[i].opcode == OpCodes.Ldc_I4_3 || (code[i].opcode == OpCodes.Ldc_I4_S && code[i].operand != null && System.Convert.ToInt32(code[i].operand) == 3);
+                bool isConstThree = code[i].opcode == OpCodes.Ldc_I4_3 || (code[i].opcode == OpCodes.Ldc_I4_S && code[i].operand != null && Convert.ToInt32(code[i].operand) == 3);
                 if (isConstThree && code[i + 1].operand is MethodInfo targetMethod && targetMethod.Name == "Skip")
                 {
                     // The replacement call takes no arguments and pushes an int, so the stack
@@ -209,10 +213,9 @@ namespace Lorrato.RepoSaveOrganizer
                 return;
             }
 
-            string root = Es3SaveHelper.SavesRoot;
             // Expected layout: root/name/name.es3.
-            string fileDataPath = System.IO.Path.Combine(root, fileName, fileName + ".es3");
-            __state = !System.IO.File.Exists(fileDataPath);
+            string fileDataPath = Path.Combine(Es3SaveHelper.SavesRoot, fileName, fileName + ".es3");
+            __state = !File.Exists(fileDataPath);
         }
 
         [HarmonyPatch(typeof(StatsManager), "SaveGame")]
@@ -230,10 +233,10 @@ namespace Lorrato.RepoSaveOrganizer
 
             if (__state)
             {
-                global::Lorrato.RepoSaveOrganizer.Core.SaveManagerCatalog catalog = Plugin.GetSharedCatalog();
+                SaveManagerCatalog catalog = Plugin.GetSharedCatalog();
                 // Also requires that the save has no category yet, so an existing assignment is
                 // never overwritten.
-                if (catalog.Data.ActiveFilterKind == global::Lorrato.RepoSaveOrganizer.Core.CategoryFilterKind.Category
+                if (catalog.Data.ActiveFilterKind == CategoryFilterKind.Category
                     && !string.IsNullOrEmpty(catalog.Data.ActiveCategoryId)
                     && catalog.GetSaveCategory(fileName) == null)
                 {
@@ -250,12 +253,12 @@ namespace Lorrato.RepoSaveOrganizer
                 if (limit > 0)
                 {
                     string root = Es3SaveHelper.SavesRoot;
-                    string save1 = System.IO.Path.Combine(root, fileName);
+                    string saveDir = Path.Combine(root, fileName);
                     var backupFilesToDelete = __instance.SaveFileGetBackups(fileName, root).Skip(limit);
-                    foreach (string _backup in backupFilesToDelete)
+                    foreach (string backup in backupFilesToDelete)
                     {
                         // Backup names come without extension and live in the save's own folder.
-                        SemiFunc.DeleteFileSafe(System.IO.Path.Combine(save1, _backup + ".es3"));
+                        SemiFunc.DeleteFileSafe(Path.Combine(saveDir, backup + ".es3"));
                     }
                 }
             }
