@@ -421,7 +421,7 @@ namespace Lorrato.RepoSaveOrganizer
         private void BuildEmptyListHint()
         {
             if (PageSaves.Scroller == null) return;
-            var go = new GameObject("EmptyCategoryHint [SCROLL SKIP SELF]", typeof(RectTransform)) { layer = PageSaves.Scroller.gameObject.layer };
+            var go = new GameObject("EmptyCategoryHint" + NativeUiFactory.ScrollSkipSuffix, typeof(RectTransform)) { layer = PageSaves.Scroller.gameObject.layer };
             var rect = go.GetComponent<RectTransform>();
             rect.SetParent(PageSaves.Scroller, false);
             Vector3 origin = PageSaves.saveFilePosition != null ? PageSaves.saveFilePosition.localPosition : Vector3.zero;
@@ -535,7 +535,7 @@ namespace Lorrato.RepoSaveOrganizer
                     userCatIdsOnPage[i] = cat.Id;
                     chip.gameObject.SetActive(true);
                     chip.SetText($"{cat.Name} ({c})");
-                    bool active = kind == CategoryFilterKind.Category && string.Equals(activeCatId, cat.Id, System.StringComparison.OrdinalIgnoreCase);
+                    bool active = kind == CategoryFilterKind.Category && string.Equals(activeCatId, cat.Id, StringComparison.OrdinalIgnoreCase);
                     chip.IsActiveState = active;
                     var col = NativeUiFactory.HexColor(cat.ColorHex, 1f);
                     chip.SetTheme(new Color(col.r * 0.18f, col.g * 0.18f, col.b * 0.18f, 0.92f), new Color(col.r * 0.72f, col.g * 0.72f, col.b * 0.72f, 0.98f), new Color(col.r, col.g, col.b, active ? 1f : 0.7f), active ? Color.white : Color.Lerp(col, Color.white, 0.55f));
@@ -666,7 +666,7 @@ namespace Lorrato.RepoSaveOrganizer
             {
                 // The tab page is the index divided by 3. Example: index 4 is on page 1. An
                 // unknown id leaves the page unchanged.
-                if (string.Equals(list[i].Id, categoryId, System.StringComparison.OrdinalIgnoreCase)) { categoryTabPage = i / 3; return; }
+                if (string.Equals(list[i].Id, categoryId, StringComparison.OrdinalIgnoreCase)) { categoryTabPage = i / 3; return; }
             }
         }
 
@@ -899,7 +899,7 @@ namespace Lorrato.RepoSaveOrganizer
             titleContainerRect.sizeDelta = new Vector2(260f, 18f);
             sortTitleLabel = NativeUiFactory.CreateLabel(titleContainerRect, "Label", uiFont, "", 9.5f, new Color(0.45f, 0.9f, 1f, 1f), TextAlignmentOptions.Center);
 
-            var sortModes = (SaveSortMode[])System.Enum.GetValues(typeof(SaveSortMode));
+            var sortModes = (SaveSortMode[])Enum.GetValues(typeof(SaveSortMode));
             // Sort options are laid out in two columns, five rows down from y 46 in steps of 21.
             // The ninth option (index 8) is centred at full width, and any modes past nine get no
             // chip.
@@ -967,7 +967,7 @@ namespace Lorrato.RepoSaveOrganizer
             if (sortModal == null) return;
             if (sortTitleLabel != null) sortTitleLabel.text = SaveManagerLocalization.SortPickerTitle();
             if (sortCloseChip != null) sortCloseChip.SetText(SaveManagerLocalization.PickerClose());
-            var sortModes = (SaveSortMode[])System.Enum.GetValues(typeof(SaveSortMode));
+            var sortModes = (SaveSortMode[])Enum.GetValues(typeof(SaveSortMode));
             for (int i = 0; i < sortModes.Length && i < sortModeChips.Length; i++)
             {
                 var chip = sortModeChips[i];

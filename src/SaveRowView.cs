@@ -110,8 +110,8 @@ namespace Lorrato.RepoSaveOrganizer
             float rowWidth = rowRect.rect.width > 10f ? rowRect.rect.width : 310f;
             float rowHeight = rowRect.rect.height > 10f ? rowRect.rect.height : 44f;
 
-            // 1. Solid Tint Background Layer (Sits behind everything)
-            var bgObj = new GameObject("CheckedOverlay [SCROLL SKIP SELF]", typeof(RectTransform), typeof(Image));
+            // Solid Tint Background Layer (Sits behind everything)
+            var bgObj = new GameObject("CheckedOverlay" + NativeUiFactory.ScrollSkipSuffix, typeof(RectTransform), typeof(Image));
             bgObj.layer = rowRect.gameObject.layer;
             var bgRt = bgObj.GetComponent<RectTransform>();
             bgRt.SetParent(rowRect, false);
@@ -125,8 +125,8 @@ namespace Lorrato.RepoSaveOrganizer
             // Raycasts are off so clicks over the tint still reach the row and the chips.
             checkedTintOverlay.raycastTarget = false;
 
-            // 2. Left Vertical Accent Bar
-            var barObj = new GameObject("AccentBar [SCROLL SKIP SELF]", typeof(RectTransform), typeof(Image));
+            // Left Vertical Accent Bar
+            var barObj = new GameObject("AccentBar" + NativeUiFactory.ScrollSkipSuffix, typeof(RectTransform), typeof(Image));
             barObj.layer = rowRect.gameObject.layer;
             var barRt = barObj.GetComponent<RectTransform>();
             barRt.SetParent(rowRect, false);
@@ -142,7 +142,7 @@ namespace Lorrato.RepoSaveOrganizer
             accentBar.color = Color.clear;
             accentBar.raycastTarget = false;
 
-            // 3. Row control buttons
+            // Row control buttons
             float controlsX = -rowWidth * 0.5f + 11.5f;
             float colHeaderX = rowWidth * 0.5f - 10f;
             float colPadY = rowHeight * 0.25f;
@@ -154,7 +154,7 @@ namespace Lorrato.RepoSaveOrganizer
             checkChip.TooltipProvider = SaveManagerLocalization.HintCheck;
 
             // Line-art checkmark graphic centered in the chip
-            checkMarkGraphic = new GameObject("VectorCheck [SCROLL SKIP SELF]", typeof(RectTransform));
+            checkMarkGraphic = new GameObject("VectorCheck" + NativeUiFactory.ScrollSkipSuffix, typeof(RectTransform));
             checkMarkGraphic.layer = rowRect.gameObject.layer;
             var cmRoot = checkMarkGraphic.GetComponent<RectTransform>();
             cmRoot.SetParent(checkChip.Rect, false);
@@ -164,7 +164,7 @@ namespace Lorrato.RepoSaveOrganizer
             // Helper method to spawn checkmark line segments
             void SpawnCheckLine(string legName, Vector2 pos, Vector2 sz, float rotZ)
             {
-                var lObj = new GameObject(legName + " [SCROLL SKIP SELF]", typeof(RectTransform), typeof(Image)) { layer = rowRect.gameObject.layer };
+                var lObj = new GameObject(legName + NativeUiFactory.ScrollSkipSuffix, typeof(RectTransform), typeof(Image)) { layer = rowRect.gameObject.layer };
                 var lRt = lObj.GetComponent<RectTransform>();
                 lRt.SetParent(cmRoot, false);
                 lRt.anchoredPosition = pos;
@@ -202,8 +202,7 @@ namespace Lorrato.RepoSaveOrganizer
             pinChip.transform.SetAsLastSibling();
             upChip.transform.SetAsLastSibling();
             downChip.transform.SetAsLastSibling();
-
-    }
+        }
 
         private void OnCheckClicked()
         {
@@ -281,7 +280,7 @@ namespace Lorrato.RepoSaveOrganizer
             bool pinnedState = controller.Catalog.IsPinned(SaveFolderName);
             var category = controller.Catalog.GetSaveCategory(SaveFolderName);
 
-            // 1. Update Checkbox State & Graphic
+            // Update Checkbox State & Graphic
             if (checkChip != null)
             {
                 checkChip.IsActiveState = checkedState;
@@ -299,7 +298,7 @@ namespace Lorrato.RepoSaveOrganizer
                     Color.white);
             }
 
-            // 2. Update Pin State
+            // Update Pin State
             if (pinChip != null)
             {
                 pinChip.IsActiveState = pinnedState;
@@ -327,7 +326,7 @@ namespace Lorrato.RepoSaveOrganizer
                     new Color(0.75f, 0.82f, 0.90f, 0.90f));
             }
 
-            // 3. File Card Selection Highlight & Left Indicator Bar
+            // File Card Selection Highlight & Left Indicator Bar
             if (checkedTintOverlay != null)
             {
                 checkedTintOverlay.color = checkedState ? new Color(0.05f, 0.65f, 0.88f, 0.16f) : Color.clear;
@@ -355,7 +354,7 @@ namespace Lorrato.RepoSaveOrganizer
                 }
             }
 
-            // 4. Header Badge Prefix
+            // Header Badge Prefix
             DecorateHeaderBadge(pinnedState, category);
         }
 
