@@ -48,7 +48,7 @@ internal static class Es3SaveHelper
             Cache.Remove(folderName);
     }
 
-    public static SaveSummary ReadSummary(string folderName, System.Collections.Generic.IReadOnlyList<string> backups = null)
+    public static SaveSummary ReadSummary(string folderName, IReadOnlyList<string> backups = null)
     {
         // A name that does not resolve gives an invalid summary instead of throwing, and a null
         // name becomes empty.
@@ -99,12 +99,11 @@ internal static class Es3SaveHelper
 
         try
         {
-            string vanillaKey = GetVanillaEs3Key();
-            var settings = new ES3Settings(es3, ES3.EncryptionType.AES, vanillaKey);
+            var settings = new ES3Settings(es3, ES3.EncryptionType.AES, GetVanillaEs3Key());
             if (ES3.KeyExists("dictionaryOfDictionaries", settings))
             {
                 var dod = ES3.Load("dictionaryOfDictionaries",
-                    (string)null,
+                    null,
                     new Dictionary<string, Dictionary<string, int>>(), settings);
                 if (dod != null && dod.TryGetValue("runStats", out var runStats) && runStats != null
                     && runStats.TryGetValue("level", out int lv)
@@ -148,8 +147,7 @@ internal static class Es3SaveHelper
         {
             try
             {
-                string vanillaKey = GetVanillaEs3Key();
-                var dupSettings = new ES3Settings(newEs3Path, ES3.EncryptionType.AES, vanillaKey);
+                var dupSettings = new ES3Settings(newEs3Path, ES3.EncryptionType.AES, GetVanillaEs3Key());
 
                 string srcTeam = ES3.KeyExists("teamName", dupSettings)
                     ? (ES3.Load<string>("teamName", dupSettings) ?? "R.E.P.O.")

@@ -16,24 +16,23 @@ namespace Lorrato.RepoSaveOrganizer.Core
             {
                 return false;
             }
-            string name = folderName;
-            if (name == "." || name == "..")
+            if (folderName == "." || folderName == "..")
             {
                 return false;
             }
-            if (name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+            if (folderName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
             {
                 return false;
             }
             // These are checked on their own because the invalid file-name set on non-Windows
             // runtimes may not contain '\\' or ':'.
-            if (name.IndexOf('/') >= 0 || name.IndexOf('\\') >= 0 || name.IndexOf(':') >= 0)
+            if (folderName.IndexOf('/') >= 0 || folderName.IndexOf('\\') >= 0 || folderName.IndexOf(':') >= 0)
             {
                 return false;
             }
             // This last check requires that Path.GetFileName returns the whole name unchanged,
             // meaning the name carries no directory part.
-            return string.Equals(Path.GetFileName(name), name, StringComparison.Ordinal);
+            return string.Equals(Path.GetFileName(folderName), folderName, StringComparison.Ordinal);
         }
 
         // Resolves savesRoot\folderName and proves the result stays inside
@@ -93,7 +92,7 @@ namespace Lorrato.RepoSaveOrganizer.Core
             string savesRoot,
             string sourceFolderName,
             DateTime? timestamp = null,
-            System.Action<string, string> onPrimaryEs3Copied = null)
+            Action<string, string> onPrimaryEs3Copied = null)
         {
             if (!TryResolveSaveSubdirectory(savesRoot, sourceFolderName, out string sourceFullDir)
                 || !Directory.Exists(sourceFullDir))
@@ -140,8 +139,7 @@ namespace Lorrato.RepoSaveOrganizer.Core
         {
             Directory.CreateDirectory(destinationDir);
 
-            string[] files = Directory.GetFiles(sourceDir);
-            foreach (string filePath in files)
+            foreach (string filePath in Directory.GetFiles(sourceDir))
             {
                 string currentName = Path.GetFileName(filePath);
                 string nextName = currentName;
@@ -154,8 +152,7 @@ namespace Lorrato.RepoSaveOrganizer.Core
                 File.Copy(filePath, destinationFilePath, true);
             }
 
-            string[] directories = Directory.GetDirectories(sourceDir);
-            foreach (string subDirPath in directories)
+            foreach (string subDirPath in Directory.GetDirectories(sourceDir))
             {
                 string currentSubDirName = Path.GetFileName(subDirPath);
                 string nextSubDirName = currentSubDirName;
