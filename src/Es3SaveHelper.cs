@@ -57,10 +57,10 @@ internal static class Es3SaveHelper
 
         string es3 = Path.Combine(dir, folderName + ".es3");
 
-        bool primarySafe = File.Exists(es3);
+        bool primaryExists = File.Exists(es3);
         // When the primary .es3 is missing, the first backup name is tried, after the same name
         // check used for save folders.
-        if (!primarySafe && backups != null && backups.Count > 0 && SaveFolderOperations.IsSafeSaveFolderName(backups[0]))
+        if (!primaryExists && backups != null && backups.Count > 0 && SaveFolderOperations.IsSafeSaveFolderName(backups[0]))
         {
             string backupEs3 = Path.Combine(dir, backups[0] + ".es3");
             if (File.Exists(backupEs3))
@@ -115,7 +115,7 @@ internal static class Es3SaveHelper
                     s.TotalHaul = th;
                     // Stats read from a backup still fill in the numbers, but only the primary
                     // .es3 marks the summary valid.
-                    s.IsValid = primarySafe;
+                    s.IsValid = primaryExists;
                 }
             }
             if (ES3.KeyExists("teamName", settings))

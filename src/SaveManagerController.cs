@@ -165,21 +165,21 @@ namespace Lorrato.RepoSaveOrganizer
         private MenuElementSaveFile InstantiateSaveRowElement(string folderName, List<string> backups)
         {
             if (PageSaves.saveFilePrefab == null || PageSaves.Scroller == null) return null;
-            var prefab = UnityEngine.Object.Instantiate(PageSaves.saveFilePrefab, PageSaves.Scroller);
-            prefab.transform.localPosition = PageSaves.saveFilePosition.localPosition;
-            prefab.transform.SetSiblingIndex(3);
+            var rowObject = UnityEngine.Object.Instantiate(PageSaves.saveFilePrefab, PageSaves.Scroller);
+            rowObject.transform.localPosition = PageSaves.saveFilePosition.localPosition;
+            rowObject.transform.SetSiblingIndex(3);
 
-            var elem = prefab.GetComponent<MenuElementSaveFile>();
+            var elem = rowObject.GetComponent<MenuElementSaveFile>();
             NativeSavesAccess.ElemSaveFileName(elem) = folderName;
             NativeSavesAccess.ElemSaveFileBackups(elem) = backups;
             PageSaves.UpdateSaveDetails(elem, folderName);
 
             // Seeds the vanilla row offset only while it is still unset (1 or less): row height +
-            // 2, or 44 + 2 = 46 when the prefab has no RectTransform. The next rebuild replaces it
+            // 2, or 44 + 2 = 46 when the new row has no RectTransform. The next rebuild replaces it
             // with the measured step.
             if (NativeSavesAccess.PageSaveFileYOffset(PageSaves) <= 1.0f)
             {
-                var rect = prefab.GetComponent<RectTransform>();
+                var rect = rowObject.GetComponent<RectTransform>();
                 NativeSavesAccess.PageSaveFileYOffset(PageSaves) = (rect != null ? rect.rect.height : 44f) + 2f;
             }
 
